@@ -58,7 +58,7 @@ namespace cyvovel.Quazal
             _socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
             // Don't let Windows turn a port unreachable into a connection
             // reset on the whole socket.
-            _socket.IOControl(unchecked((int)0x9800000C), new byte[4], null);
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT) _socket.IOControl(unchecked((int)0x9800000C), new byte[4], null);
             UdpBinding.Bind(_socket, _options.PublicAddress, _port, _name);
             _running = true;
             _thread = new Thread(Run) { IsBackground = true, Name = _name };
