@@ -65,6 +65,20 @@ namespace Tests
             }
         }
 
+        /// <summary>An Fc3OnlineData number field: its key flag, the comparison operator and the action (1 ADD).</summary>
+        public static byte[] Field(string name, uint value, byte key = 0, byte action = 0, byte op = 1)
+        {
+            return new QuazalWriter().String(name).U8(1).U8(key).U8(op).U8(1).U8(action).U32(value).U64(0).U32(0).U16(0).U16(0).ToArray();
+        }
+
+        /// <summary>Fc3OnlineData Store: one row of fields in a table.</summary>
+        public byte[] Store(uint table, params byte[][] fields)
+        {
+            var row = new QuazalWriter().U32(table).U32(1).U32((uint)fields.Length);
+            foreach (byte[] field in fields) row.Bytes(field);
+            return Call(OnlineDataService.Protocol, 2, row.String("id").U32(1).ToArray());
+        }
+
         /// <summary>SYN and CONNECT; later DATA is encrypted with the key. Returns the payload of the server's CONNECT.</summary>
         public byte[] Connect(byte[] payload, byte[] key)
         {

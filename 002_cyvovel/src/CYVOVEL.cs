@@ -1,13 +1,16 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using cyvovel.Quazal;
 using cyvovel.Services;
+using cyvovel.Sync;
 
 namespace cyvovel
 {
     /// <summary>
     /// The server as one whole: every service behind the authentication, secure connection and
-    /// NAT detection servers. One server runs at a time; LanHost drives it.
+    /// NAT detection servers, and the HTTP server of the player data sync. One server runs at a
+    /// time; LanHost drives it.
     /// </summary>
     public static class CYVOVEL
     {
@@ -19,6 +22,7 @@ namespace cyvovel
         private static PrudpServer _secure;
         private static PrudpServer _natDetect;
         private static FriendEventsService _friendEvents;
+        private static HttpServer _http;
 
         /// <summary>The name the host is shown under.</summary>
         public static string HostLabel { get; set; }
@@ -44,6 +48,11 @@ namespace cyvovel
                 var accounts = new Accounts(options.PlayersFile);
                 var online = new OnlineDataService(options.OnlineDataDirectory, null, PlaylistCatalog.Load(options.PlaylistDirectory));
                 var storage = new UserStorageService(options.UserStorageDirectory);
+                if (options.SyncDirectory != null)
+                {
+                    online.PlayersDirectory = Path.Combine(options.SyncDirectory, "players");
+                    online.HostId = HostId.Load(options.SyncDirectory);
+                }
                 var sessions = new GameSessionService();
                 var news = new NewsService();
                 var localization = new LocalizationService();
@@ -79,16 +88,19 @@ namespace cyvovel
                 sessions.Notify = _secure.Notify;
                 online.Notify = _secure.Notify;
                 _friendEvents = new FriendEventsService(Online, sessions.CurrentSession) { Notify = _secure.Notify };
+                _http = new HttpServer(options.PublicAddress, options.HttpPort,
+                    new SyncService(accounts, online, storage, pid => Online().Contains(pid), options.SyncDirectory));
 
                 _authentication.Start();
                 _secure.Start();
                 _natDetect.Start();
                 _friendEvents.Start();
+                _http.Start();
             }
         }
 
         /// <summary>
-        /// Ends every server and timer that Start made; does nothing when nothing runs.
+        /// Ends every server, timer and listener that Start made; does nothing when nothing runs.
         /// </summary>
         public static void Stop()
         {
@@ -98,7 +110,9 @@ namespace cyvovel
                 _authentication?.Stop();
                 _secure?.Stop();
                 _natDetect?.Stop();
+                _http?.Stop();
                 _friendEvents = null;
+                _http = null;
                 _authentication = _secure = _natDetect = null;
             }
         }
