@@ -9,8 +9,8 @@ namespace cyvovel
 {
     /// <summary>
     /// The server as one whole: every service behind the authentication, secure connection and
-    /// NAT detection servers, and the HTTP server of the player data sync. One server runs at a
-    /// time; LanHost drives it.
+    /// NAT detection servers, the HTTP server of the player data sync and the LAN discovery
+    /// responder. One server runs at a time; LanHost drives it.
     /// </summary>
     public static class CYVOVEL
     {
@@ -23,12 +23,13 @@ namespace cyvovel
         private static PrudpServer _natDetect;
         private static FriendEventsService _friendEvents;
         private static HttpServer _http;
+        private static Discovery _discovery;
 
         /// <summary>The name the host is shown under.</summary>
         public static string HostLabel { get; set; }
 
         /// <summary>Whether the LAN discovery responder is listening.</summary>
-        public static bool DiscoveryRunning { get { return false; } }
+        public static bool DiscoveryRunning { get { return _discovery != null; } }
 
         /// <summary>The players whose games are connected to the secure server; 0 when nothing runs.</summary>
         public static int PlayerCount { get { return Online().Count; } }
@@ -96,6 +97,19 @@ namespace cyvovel
                 _natDetect.Start();
                 _friendEvents.Start();
                 _http.Start();
+
+                // Without discovery the host still serves the games that know its address.
+                var discovery = new Discovery(() => new QuazalWriter().Bytes(lanPlayers.Roster()).String(HostLabel).ToArray());
+                try
+                {
+                    discovery.Start();
+                    _discovery = discovery;
+                }
+                catch (IOException e)
+                {
+                    discovery.Stop();
+                    Log.Warning(e.Message + "; the host is not found by LAN discovery");
+                }
             }
         }
 
@@ -111,8 +125,10 @@ namespace cyvovel
                 _secure?.Stop();
                 _natDetect?.Stop();
                 _http?.Stop();
+                _discovery?.Stop();
                 _friendEvents = null;
                 _http = null;
+                _discovery = null;
                 _authentication = _secure = _natDetect = null;
             }
         }
