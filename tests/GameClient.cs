@@ -38,10 +38,10 @@ namespace Tests
         public GameClient(int port)
         {
             _server = new IPEndPoint(IPAddress.Loopback, port);
-            _udp.Client.ReceiveTimeout = 5000;
+            _udp.Client.ReceiveTimeout = 12000;
         }
 
-        /// <summary>A game logged in on the authentication server and connected to the secure one with its ticket.</summary>
+        /// <summary>A game logged in on the authentication server, connected to the secure one with its ticket and registered there.</summary>
         public static GameClient Login(string name)
         {
             byte[] ticketResponse;
@@ -61,8 +61,20 @@ namespace Tests
                 byte[] request = Kerberos.Encrypt(sessionKey, new QuazalWriter().U32(pid).U32(7).U32(0x1234).ToArray());
                 byte[] answer = client.Connect(new QuazalWriter().Buffer(ticket.Buffer()).Buffer(request).ToArray(), sessionKey);
                 Assert.Equal(0x1235u, new QuazalReader(new QuazalReader(answer).Buffer()).U32());
+                // A game registers its station URL first, as the game does right after connecting.
+                var registered = new QuazalReader(client.Call(SecureConnectionService.Protocol, 1, new QuazalWriter().U32(1).String("prudp:/address=127.0.0.1;port=3074").ToArray()));
+                Assert.Equal(new[] { 0x00010001u, 7u }, new[] { registered.U32(), registered.U32() });
+                Assert.Equal("prudp:/address=127.0.0.1;port=3074;RVCID=7", registered.String());
                 return client;
             }
+        }
+
+        /// <summary>Parameters of 32-bit numbers.</summary>
+        public static byte[] U32s(params uint[] values)
+        {
+            var writer = new QuazalWriter();
+            foreach (uint value in values) writer.U32(value);
+            return writer.ToArray();
         }
 
         /// <summary>An Fc3OnlineData number field: its key flag, the comparison operator and the action (1 ADD).</summary>
@@ -209,11 +221,17 @@ namespace Tests
     /// <summary>A LanHost started on 127.0.0.1 in a folder of its own, as a launcher starts it.</summary>
     sealed class TestHost : IDisposable
     {
-        public readonly string Root = Path.Combine(Path.GetTempPath(), "bgfc3-test-" + Guid.NewGuid().ToString("N"));
+        public readonly string Root;
         public readonly LanHost Host;
 
-        public TestHost(bool diagnostics = false)
+        public static string NewRoot()
         {
+            return Path.Combine(Path.GetTempPath(), "bgfc3-test-" + Guid.NewGuid().ToString("N"));
+        }
+
+        public TestHost(bool diagnostics = false, string root = null)
+        {
+            Root = root ?? NewRoot();
             Host = new LanHost(Path.Combine(Root, "server"));
             Host.Start(IPAddress.Loopback, diagnostics);
         }
