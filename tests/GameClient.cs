@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -156,15 +157,21 @@ namespace Tests
             _udp.Close();
         }
 
+        /// <summary>Sends a message in fragments of at most 800 bytes, numbered from 1 and the last 0, as a game does.</summary>
         void SendData(byte[] message)
         {
-            Send(new PrudpPacket
+            for (int offset = 0, fragment = 1; offset < message.Length; offset += 800, fragment++)
             {
-                Type = PrudpType.Data,
-                Flags = PrudpFlags.Reliable | PrudpFlags.NeedAck,
-                Signature = _serverSignature,
-                Payload = _send.Process(message),
-            });
+                byte[] chunk = message.Skip(offset).Take(800).ToArray();
+                Send(new PrudpPacket
+                {
+                    Type = PrudpType.Data,
+                    Flags = PrudpFlags.Reliable | PrudpFlags.NeedAck,
+                    Signature = _serverSignature,
+                    FragmentId = (byte)(offset + 800 >= message.Length ? 0 : fragment),
+                    Payload = _send.Process(chunk),
+                });
+            }
         }
 
         void Send(PrudpPacket packet)
