@@ -23,12 +23,16 @@ static class Example {
 			return 1;
 		}
 
-		var adapters = LocalNetwork.ListAdapters();
-		foreach (AddressCandidate adapter in adapters) {
-			Console.WriteLine("adapter " + adapter.Address + " " + adapter.Name + " (" + adapter.Description + ")");
+		IPAddress address;
+		if (args.Length > 2) {
+			address = IPAddress.Parse(args[2]);
+		} else {
+			var adapters = LocalNetwork.ListAdapters();
+			foreach (AddressCandidate adapter in adapters) {
+				Console.WriteLine("adapter " + adapter.Address + " " + adapter.Name + " (" + adapter.Description + ")");
+			}
+			address = LocalNetwork.Choose(adapters, settings.PlayNetwork)?.Address;
 		}
-		IPAddress address = args.Length > 2 ? IPAddress.Parse(args[2])
-			: LocalNetwork.Choose(adapters, settings.PlayNetwork)?.Address;
 		Console.WriteLine("address: " + (address?.ToString() ?? "none"));
 		if (address == null) {
 			return 1;
