@@ -74,13 +74,14 @@ namespace Tests
         }
 
         [Fact]
-        public void ChunkedBodiesAreJoinedAndBodiesOverTheLimitRefused()
+        public void ChunkedBodiesAreJoinedContinueIsSentAndBodiesOverTheLimitRefused()
         {
             using (var host = new TestHost())
             {
                 Assert.StartsWith("HTTP/1.1 200 OK", Send("POST /bgfc3/register HTTP/1.1\r\nHost: 127.0.0.1\r\nTransfer-Encoding: chunked\r\n\r\n"
                     + "5\r\n30541\r\n" + "c\r\n9896\tplayer4\r\n" + "0\r\n\r\n"));
                 Assert.Contains("305419896\tplayer4", File.ReadAllText(Path.Combine(host.Host.DataDirectory, "players.txt")));
+                Assert.StartsWith("HTTP/1.1 100 Continue\r\n\r\nHTTP/1.1 200 OK", Send("POST /bgfc3/register HTTP/1.1\r\nExpect: 100-continue\r\nContent-Length: 17\r\n\r\n305419896\tplayer5"));
                 Assert.StartsWith("HTTP/1.1 413", Send("PUT /bgfc3/sync/305419896/user HTTP/1.1\r\nContent-Length: " + (SyncService.MaxBody + 1) + "\r\n\r\n"));
                 Assert.StartsWith("HTTP/1.1 413", Send("PUT /bgfc3/sync/305419896/user HTTP/1.1\r\nTransfer-Encoding: chunked\r\n\r\n" + (SyncService.MaxBody + 1).ToString("x") + "\r\n"));
                 Assert.StartsWith("HTTP/1.1 404", Send("GET /index.html HTTP/1.1\r\n\r\n"));
