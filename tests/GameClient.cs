@@ -249,4 +249,15 @@ namespace Tests
             try { Directory.Delete(Root, true); } catch (IOException) { }
         }
     }
+
+    /// <summary>A folder of the test's own below the temporary folder, removed after it.</summary>
+    public abstract class TempFolder : IDisposable
+    {
+        protected readonly string Root = TestHost.NewRoot();
+
+        public void Dispose()
+        {
+            if (Directory.Exists(Root)) Directory.Delete(Root, true);
+        }
+    }
 }

@@ -14,14 +14,8 @@ using Xunit;
 namespace Tests
 {
     /// <summary>evraDex.Core as a launcher calls it: nickname, LAN address, accounts and update check.</summary>
-    public class LauncherTests : IDisposable
+    public class LauncherTests : TempFolder
     {
-        readonly string _root = TestHost.NewRoot();
-
-        public void Dispose()
-        {
-            if (Directory.Exists(_root)) Directory.Delete(_root, true);
-        }
 
         [Fact]
         public void NicknamesAreCheckedForLengthCharactersAndTheReservedName()
@@ -68,28 +62,28 @@ namespace Tests
                 Assert.True(Accounts.IsPlayerId(PlayerDataSync.NewPlayerId(random)));
 
             bool taken;
-            uint fresh = PlayerDataSync.ChooseStartId(_root, random, out taken);
+            uint fresh = PlayerDataSync.ChooseStartId(Root, random, out taken);
             Assert.False(taken);
             Assert.True(Accounts.IsPlayerId(fresh));
 
-            var older = new PlayerDataSync(_root, 0x11111111);
-            var newer = new PlayerDataSync(_root, 0x22222222);
+            var older = new PlayerDataSync(Root, 0x11111111);
+            var newer = new PlayerDataSync(Root, 0x22222222);
             var stats = new PlayerStats(0x11111111);
             stats.Add(6, "", "xp", "host", 12345);
             Write(older.StatsFile, stats.ToJson(), new DateTime(2026, 1, 2));
             Write(older.NicknameFile, Encoding.UTF8.GetBytes("player1\n"), new DateTime(2026, 1, 2));
             Write(newer.UserFile, new byte[4], new DateTime(2026, 3, 4));
-            Write(Path.Combine(_root, "players", "0287454020", "user.bin"), new byte[4], DateTime.Now);
-            Write(Path.Combine(_root, "players", "12", "user.bin"), new byte[4], DateTime.Now);
-            Directory.CreateDirectory(Path.Combine(_root, "players", "858993459"));
+            Write(Path.Combine(Root, "players", "0287454020", "user.bin"), new byte[4], DateTime.Now);
+            Write(Path.Combine(Root, "players", "12", "user.bin"), new byte[4], DateTime.Now);
+            Directory.CreateDirectory(Path.Combine(Root, "players", "858993459"));
 
-            Assert.Equal(new uint[] { 0x22222222, 0x11111111 }, PlayerDataSync.ListPlayerIds(_root));
-            Assert.Equal(0x22222222u, PlayerDataSync.ChooseStartId(_root, random, out taken));
+            Assert.Equal(new uint[] { 0x22222222, 0x11111111 }, PlayerDataSync.ListPlayerIds(Root));
+            Assert.Equal(0x22222222u, PlayerDataSync.ChooseStartId(Root, random, out taken));
             Assert.True(taken);
             Assert.Equal("player1  ·  12,345 XP  ·  synced 2 Jan 2026", older.Summarize().ToString());
-            PlayerDataSync.Summary empty = new PlayerDataSync(_root, 0x33333333).Summarize();
+            PlayerDataSync.Summary empty = new PlayerDataSync(Root, 0x33333333).Summarize();
             Assert.Equal(new object[] { null, 0UL, null }, new object[] { empty.Nickname, empty.Xp, empty.LastSync });
-            Assert.Throws<ArgumentException>(() => new PlayerDataSync(_root, 0x00123456));
+            Assert.Throws<ArgumentException>(() => new PlayerDataSync(Root, 0x00123456));
         }
 
         [Fact]

@@ -10,20 +10,14 @@ using Xunit;
 namespace Tests
 {
     /// <summary>Save files and the save sync with the store's folder.</summary>
-    public class SaveTests : IDisposable
+    public class SaveTests : TempFolder
     {
-        readonly string _root = TestHost.NewRoot();
         readonly string _store;
         bool _running;
 
         public SaveTests()
         {
-            _store = Path.Combine(_root, "store", "savegames", Guid.NewGuid().ToString("D"), "46");
-        }
-
-        public void Dispose()
-        {
-            if (Directory.Exists(_root)) Directory.Delete(_root, true);
+            _store = Path.Combine(Root, "store", "savegames", Guid.NewGuid().ToString("D"), "46");
         }
 
         [Fact]
@@ -65,13 +59,13 @@ namespace Tests
         [Fact]
         public void SlotsAreImportedExportedDeferredAndConflictsWaitForAChoice()
         {
-            var sync = new SaveSync(_root, _store, () => _running);
+            var sync = new SaveSync(Root, _store, () => _running);
             Slot(_store, 1, "store 1");
             SaveSyncPlan plan = sync.Prepare(false);
             Assert.Equal(SaveSyncAction.Import, plan.Slots.Single().Action);
             Assert.NotNull(sync.Apply(plan, null));
             Assert.Equal("store 1", Name(sync.LocalDirectory, 1));
-            Assert.True(File.Exists(Path.Combine(_root, "save-sync", sync.Account + ".json")));
+            Assert.True(File.Exists(Path.Combine(Root, "save-sync", sync.Account + ".json")));
 
             Slot(sync.LocalDirectory, 1, "local 2");
             plan = sync.Prepare(true);
@@ -98,7 +92,7 @@ namespace Tests
         [Fact]
         public void SyncIsRefusedWhileTheGameRunsOrAfterASlotChanged()
         {
-            var sync = new SaveSync(_root, _store, () => _running);
+            var sync = new SaveSync(Root, _store, () => _running);
             Slot(_store, 1, "store 1");
             SaveSyncPlan plan = sync.Prepare(false);
             Slot(_store, 1, "store 2");
@@ -106,17 +100,17 @@ namespace Tests
             plan = sync.Prepare(false);
             Slot(_store, 2, "store 3");
             Assert.Throws<IOException>(() => sync.Apply(plan, null));
-            Assert.Throws<ArgumentException>(() => new SaveSync(_root, _store, () => false).Apply(sync.Prepare(false), null));
+            Assert.Throws<ArgumentException>(() => new SaveSync(Root, _store, () => false).Apply(sync.Prepare(false), null));
             _running = true;
             Assert.Throws<IOException>(() => sync.Prepare(false));
             Assert.False(Directory.Exists(sync.LocalDirectory));
-            Assert.Throws<ArgumentException>(() => new SaveSync(_root, Path.Combine(_root, "savegames", "46"), () => false));
+            Assert.Throws<ArgumentException>(() => new SaveSync(Root, Path.Combine(Root, "savegames", "46"), () => false));
         }
 
         [Fact]
         public void LegacySavesAreImportedOnce()
         {
-            var sync = new SaveSync(_root, _store, () => _running);
+            var sync = new SaveSync(Root, _store, () => _running);
             Slot(sync.LegacyDirectory, 3, "legacy");
             Assert.True(sync.HasLegacySaves);
             sync.ImportLegacy();
@@ -127,13 +121,13 @@ namespace Tests
         [Fact]
         public void StoreFoldersAreFoundBelowTheInstallDirectory()
         {
-            string account = Path.Combine(_root, "launcher", "savegames", Guid.NewGuid().ToString("D"));
+            string account = Path.Combine(Root, "launcher", "savegames", Guid.NewGuid().ToString("D"));
             Directory.CreateDirectory(Path.Combine(account, "46"));
-            Directory.CreateDirectory(Path.Combine(_root, "launcher", "savegames", "not-a-guid", "46"));
+            Directory.CreateDirectory(Path.Combine(Root, "launcher", "savegames", "not-a-guid", "46"));
             using (var machine = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
             {
                 using (var key = machine.CreateSubKey(@"SOFTWARE\Ubisoft\Launcher"))
-                    key.SetValue("InstallDir", Path.Combine(_root, "launcher"));
+                    key.SetValue("InstallDir", Path.Combine(Root, "launcher"));
                 try
                 {
                     Assert.Equal(new[] { Path.Combine(account, "46") }, SaveSync.FindUbisoftFolders());

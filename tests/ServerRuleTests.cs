@@ -13,14 +13,8 @@ using Xunit;
 namespace Tests
 {
     /// <summary>The rules and error paths that the server's jobs rest on.</summary>
-    public class ServerRuleTests : IDisposable
+    public class ServerRuleTests : TempFolder
     {
-        readonly string _root = TestHost.NewRoot();
-
-        public void Dispose()
-        {
-            if (Directory.Exists(_root)) Directory.Delete(_root, true);
-        }
 
         [Fact]
         public void PacketsRoundTripInEveryHeaderLayoutAndBadOnesAreRefused()
@@ -83,8 +77,8 @@ namespace Tests
         [Fact]
         public void AccountsAreKeptAndGeneratedPidsHaveNoZeroByteBelowTheTop()
         {
-            string file = Path.Combine(_root, "players.txt");
-            Directory.CreateDirectory(_root);
+            string file = Path.Combine(Root, "players.txt");
+            Directory.CreateDirectory(Root);
             File.WriteAllText(file, "4351\tolder\r\nbroken line\r\n12\tlow\r\n4351\ttwin\r\n");
             var accounts = new Accounts(file);
             bool created;
@@ -106,7 +100,7 @@ namespace Tests
         [Fact]
         public void RegistrationMovesNamesAndIdsUnlessAGameHoldsThem()
         {
-            string file = Path.Combine(_root, "players.txt");
+            string file = Path.Combine(Root, "players.txt");
             var accounts = new Accounts(file);
             bool created;
             uint generated = accounts.Get("player1", out created).Pid;
@@ -165,7 +159,7 @@ namespace Tests
                 Assert.Throws<ArgumentException>(() => new PlaylistCatalog(new[] { invalid }));
             Assert.Throws<ArgumentException>(() => new PlaylistCatalog(new[] { "<CPlaylist id=\"5\" sessionType=\"1\">" + Map + "</CPlaylist>", "<CPlaylist id=\"5\" sessionType=\"2\">" + Map + "</CPlaylist>" }));
 
-            var host = new LanHost(Path.Combine(_root, "server"));
+            var host = new LanHost(Path.Combine(Root, "server"));
             Directory.CreateDirectory(host.PlaylistDirectory);
             File.WriteAllText(Path.Combine(host.PlaylistDirectory, "bad.xml"), "<CPlaylist/>");
             Assert.Contains("bad.xml", Assert.Throws<ArgumentException>(() => host.Start(IPAddress.Loopback)).Message);
@@ -185,11 +179,11 @@ namespace Tests
         [Fact]
         public void HostIdIsKeptAndAnInvalidOneReplaced()
         {
-            string id = HostId.Load(_root);
+            string id = HostId.Load(Root);
             Assert.True(HostId.IsValid(id));
-            Assert.Equal(id, HostId.Load(_root));
-            File.WriteAllText(Path.Combine(_root, HostId.FileName), "ABC");
-            Assert.NotEqual(id, HostId.Load(_root));
+            Assert.Equal(id, HostId.Load(Root));
+            File.WriteAllText(Path.Combine(Root, HostId.FileName), "ABC");
+            Assert.NotEqual(id, HostId.Load(Root));
             Assert.False(HostId.IsValid(id.ToUpperInvariant()));
         }
 
@@ -205,7 +199,7 @@ namespace Tests
         [Fact]
         public void OnlineDataConditionsAndRefusals()
         {
-            var data = new OnlineDataService(Path.Combine(_root, "onlinedata"));
+            var data = new OnlineDataService(Path.Combine(Root, "onlinedata"));
             var game = new PrudpConnection { Remote = new IPEndPoint(IPAddress.Loopback, 5000), Pid = 0x1101 };
             foreach (uint match in new uint[] { 1, 2, 3 })
                 Call(data, game, 2, new QuazalWriter().U32(9).U32(1).U32(2).Bytes(GameClient.Field("match_id", match, key: 1)).Bytes(GameClient.Field("kills", match * 10)).String("").U32(0).ToArray());
@@ -219,14 +213,14 @@ namespace Tests
             Assert.Equal(Rmc.CoreInvalidArgument, RmcRequest.TryParse(Call(data, game, 2, new QuazalWriter().U32(1).U32(0).String("").U32(0).ToArray())).ResponseError);
             Assert.Null(Call(data, game, 4, GameClient.U32s(1)));
             Assert.Null(Call(data, game, 1, new byte[3]));
-            Assert.Equal(3u, Fetch(new OnlineDataService(Path.Combine(_root, "onlinedata"))));
+            Assert.Equal(3u, Fetch(new OnlineDataService(Path.Combine(Root, "onlinedata"))));
         }
 
         [Fact]
         public void StatisticsFromAnotherHostReachTheTablesAndLaterAddsCountOnce()
         {
             const uint Player = 0x12345678;
-            var data = new OnlineDataService(Path.Combine(_root, "onlinedata")) { PlayersDirectory = Path.Combine(_root, "players"), HostId = "hosta" };
+            var data = new OnlineDataService(Path.Combine(Root, "onlinedata")) { PlayersDirectory = Path.Combine(Root, "players"), HostId = "hosta" };
             var told = new List<uint>();
             data.Notify = (pid, notification) => { told.Add(BitConverter.ToUInt32(notification, 8)); return true; };
             var game = new PrudpConnection { Remote = new IPEndPoint(IPAddress.Loopback, 5000), Pid = Player };
@@ -241,7 +235,7 @@ namespace Tests
             Call(data, game, 2, store);
             Assert.Equal(250u, Xp(data, game));
             Assert.Equal(250UL, data.GetPlayerStats(Player).Total(6, "", "xp"));
-            Assert.Equal(250UL, PlayerStats.Read(Path.Combine(_root, "players", Player + ".json")).Total(6, "", "xp"));
+            Assert.Equal(250UL, PlayerStats.Read(Path.Combine(Root, "players", Player + ".json")).Total(6, "", "xp"));
             Assert.Null(data.GetPlayerStats(0x1101));
         }
 
@@ -255,7 +249,7 @@ namespace Tests
         [Fact]
         public void UserBundlesReplaceAPlayersContentsAndKeepOthers()
         {
-            var storage = new UserStorageService(Path.Combine(_root, "userstorage"));
+            var storage = new UserStorageService(Path.Combine(Root, "userstorage"));
             var other = new PrudpConnection { Remote = new IPEndPoint(IPAddress.Loopback, 5000), Pid = 0x1101 };
             byte[] save = new QuazalWriter().U32(0).Buffer(new byte[] { 1 }).U32(3).U64(77).ToArray();
             storage.Handle(other, new RmcRequest { Protocol = UserStorageService.Protocol, Method = 5, Parameters = save });
@@ -264,7 +258,7 @@ namespace Tests
             storage.ImportBundle(0x12345678, new QuazalWriter().U32(1).Buffer(content).ToArray());
             byte[] exported = storage.ExportBundle(0x12345678);
             Assert.Equal(((ulong)0x12345678 << 32) + 1, BitConverter.ToUInt64(exported, 12));
-            Assert.Equal(exported, new UserStorageService(Path.Combine(_root, "userstorage")).ExportBundle(0x12345678));
+            Assert.Equal(exported, new UserStorageService(Path.Combine(Root, "userstorage")).ExportBundle(0x12345678));
             Assert.Equal(1u, BitConverter.ToUInt32(storage.ExportBundle(0x1101), 0));
             storage.ImportBundle(0x12345678, GameClient.U32s(0));
             Assert.Equal(GameClient.U32s(0), storage.ExportBundle(0x12345678));
@@ -278,7 +272,7 @@ namespace Tests
         {
             var accounts = new Accounts();
             var online = new HashSet<uint>();
-            var sync = new SyncService(accounts, new OnlineDataService(null), new UserStorageService(null), online.Contains, _root);
+            var sync = new SyncService(accounts, new OnlineDataService(null), new UserStorageService(null), online.Contains, Root);
             Func<string, string, string, HttpAnswer> send = (method, path, body) => sync.Handle(method, path, System.Text.Encoding.UTF8.GetBytes(body), "test");
             Assert.Equal("400 Bad Request", send("POST", "/bgfc3/register", "player1").Status);
             Assert.Equal("200 OK", send("POST", "/bgfc3/register", "305419896\tplayer1").Status);

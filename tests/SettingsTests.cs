@@ -6,19 +6,13 @@ using Xunit;
 
 namespace Tests
 {
-    public class SettingsTests : IDisposable
+    public class SettingsTests : TempFolder
     {
-        readonly string _root = Path.Combine(Path.GetTempPath(), "bgfc3-settings-" + Guid.NewGuid().ToString("N"));
-
-        public void Dispose()
-        {
-            if (Directory.Exists(_root)) Directory.Delete(_root, true);
-        }
 
         [Fact]
         public void SavedSettingsLoadBack()
         {
-            var store = new LauncherSettingsStore(_root);
+            var store = new LauncherSettingsStore(Root);
             store.Save(new LauncherSettings { Nickname = "player1", Host = "127.0.0.1", PlayerId = 0x12345678, Diagnostics = true, UpdateCheck = false });
             LauncherSettings loaded = store.Load();
             Assert.Equal("player1", loaded.Nickname);
@@ -35,10 +29,10 @@ namespace Tests
         [InlineData("{\"nickname\": ")]
         public void MissingNullOrMalformedSettingsGiveDefaults(string content)
         {
-            var store = new LauncherSettingsStore(_root);
+            var store = new LauncherSettingsStore(Root);
             if (content != null)
             {
-                Directory.CreateDirectory(_root);
+                Directory.CreateDirectory(Root);
                 File.WriteAllText(store.Path, content);
             }
             LauncherSettings loaded = store.Load();
