@@ -81,6 +81,11 @@ namespace cyvovel
                 {
                     Log.Warning(peer + ": HTTP sync: " + e.Message);
                 }
+                catch (Exception e)
+                {
+                    // A request that fails ends its connection, never the server.
+                    Log.Error(peer + ": HTTP sync: " + e);
+                }
             }
         }
 
