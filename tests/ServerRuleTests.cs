@@ -213,7 +213,7 @@ namespace Tests
             Assert.Equal(Rmc.CoreInvalidArgument, RmcRequest.TryParse(Call(data, game, 2, new QuazalWriter().U32(1).U32(0).String("").U32(0).ToArray())).ResponseError);
             Assert.Null(Call(data, game, 4, GameClient.U32s(1)));
             Assert.Null(Call(data, game, 1, new byte[3]));
-            Assert.Equal(3u, Fetch(new OnlineDataService(Path.Combine(Root, "onlinedata"))));
+            Assert.Equal(3u, Fetch(new OnlineDataService(Path.Combine(Root, "onlinedata")), game));
         }
 
         [Fact]
@@ -330,11 +330,6 @@ namespace Tests
             var request = new QuazalWriter().U32(9).U32(0).U32((uint)conditions.Length);
             foreach (byte[] condition in conditions) request.Bytes(condition);
             return request.U32(0).String("").U32(0).ToArray();
-        }
-
-        static uint Fetch(OnlineDataService data, params byte[][] conditions)
-        {
-            return Fetch(data, new PrudpConnection { Remote = new IPEndPoint(IPAddress.Loopback, 5000) }, conditions);
         }
 
         static uint Fetch(OnlineDataService data, PrudpConnection game, params byte[][] conditions)
