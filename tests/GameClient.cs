@@ -153,7 +153,7 @@ namespace Tests
         public void Dispose()
         {
             if (_send != null)
-                Send(new PrudpPacket { Type = PrudpType.Disconnect, Flags = PrudpFlags.Reliable | PrudpFlags.NeedAck, SessionId = _sessionId, Signature = _serverSignature });
+                Send(new PrudpPacket { Type = PrudpType.Disconnect, Flags = PrudpFlags.Reliable | PrudpFlags.NeedAck, Signature = _serverSignature });
             _udp.Close();
         }
 
@@ -174,12 +174,13 @@ namespace Tests
             }
         }
 
-        void Send(PrudpPacket packet)
+        /// <summary>Sends a packet with the next sequence number, or with the given one for an acknowledgement.</summary>
+        void Send(PrudpPacket packet, ushort? sequence = null)
         {
             packet.Source = 0x3F;
             packet.Destination = 0x31;
             packet.SessionId = _sessionId;
-            packet.Sequence = _sequence++;
+            packet.Sequence = sequence ?? _sequence++;
             byte[] raw = packet.Serialize(PrudpFormat.Default, 0);
             _udp.Send(raw, raw.Length, _server);
         }
@@ -192,13 +193,7 @@ namespace Tests
                 PrudpPacket packet = Receive(PrudpType.Data);
                 if (packet.Payload.Length == 0)
                     continue;
-                var ack = new PrudpPacket { Type = PrudpType.Data, Flags = PrudpFlags.Ack, Signature = _serverSignature, FragmentId = packet.FragmentId };
-                ack.Source = 0x3F;
-                ack.Destination = 0x31;
-                ack.SessionId = _sessionId;
-                ack.Sequence = packet.Sequence;
-                byte[] raw = ack.Serialize(PrudpFormat.Default, 0);
-                _udp.Send(raw, raw.Length, _server);
+                Send(new PrudpPacket { Type = PrudpType.Data, Flags = PrudpFlags.Ack, Signature = _serverSignature, FragmentId = packet.FragmentId }, packet.Sequence);
                 if (!_received.Add(packet.Sequence))
                     continue;
                 byte[] payload = _receive.Process(packet.Payload);
