@@ -142,6 +142,17 @@ namespace Tests
             return notification.Parameters;
         }
 
+        /// <summary>Sends empty DATA packets until the sequence numbers have gone round once, as a long game does; every 64th waits for its acknowledgement.</summary>
+        public void GoRound()
+        {
+            for (int i = 1; i < 0x10000; i++)
+            {
+                Send(new PrudpPacket { Type = PrudpType.Data, Flags = i % 64 == 0 ? PrudpFlags.NeedAck : PrudpFlags.None, Signature = _serverSignature });
+                IPEndPoint from = null;
+                while (i % 64 == 0 && (PrudpPacket.Parse(_udp.Receive(ref from), PrudpFormat.Default).Flags & PrudpFlags.Ack) == 0) { }
+            }
+        }
+
         /// <summary>Sends the bytes as they are, as one datagram, and returns the answer.</summary>
         public byte[] Raw(byte[] datagram)
         {

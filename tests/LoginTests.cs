@@ -17,6 +17,9 @@ namespace Tests
                     Assert.Equal("en-US", new QuazalReader(game.Call(LocalizationService.Protocol, 1, new byte[0])).String());
                     Assert.Equal(1, host.Host.PlayerCount);
                     Assert.Contains(game.Pid + "\tplayer1", File.ReadAllText(Path.Combine(host.Host.DataDirectory, "players.txt")));
+                    // Past 65536 packets the sequence numbers come round again, and the calls are still answered.
+                    game.GoRound();
+                    Assert.Equal("en-US", new QuazalReader(game.Call(LocalizationService.Protocol, 1, new byte[0])).String());
                 }
             }
         }

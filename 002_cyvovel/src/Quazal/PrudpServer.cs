@@ -281,6 +281,9 @@ namespace cyvovel.Quazal
                         connection.UseHasSize |= (packet.Flags & PrudpFlags.HasSize) != 0;
                     if ((packet.Flags & PrudpFlags.NeedAck) != 0)
                         Acknowledge(connection, packet);
+                    // Only the last half of the 16-bit range counts as handled, so the
+                    // numbers can come round again.
+                    connection.Received.Remove((ushort)(packet.Sequence + 0x8000));
                     if (!connection.Received.Add(packet.Sequence))
                     {
                         // Retransmission of something already handled: a lost
