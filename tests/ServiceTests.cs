@@ -101,6 +101,10 @@ namespace Tests
                     var told = new QuazalReader(to.Notification());
                     Assert.Equal(new[] { from.Pid, answer - 17 + GameSessionService.InvitationAccepted, 0u, session }, new[] { told.U32(), told.U32(), told.U32(), told.U32() });
                 }
+                // A player who is not connected fails the call, but the others are still invited.
+                Assert.Equal(Rmc.CoreNotImplemented, host.CallRaw(GameSessionService.Protocol, 12, new QuazalWriter().U32(7).U32(session).U32(2).U32(99).U32(guest.Pid).String("join me").ToArray()).ResponseError);
+                var skipped = new QuazalReader(guest.Notification());
+                Assert.Equal(new[] { host.Pid, 7005u, 0u, session }, new[] { skipped.U32(), skipped.U32(), skipped.U32(), skipped.U32() });
             }
         }
 

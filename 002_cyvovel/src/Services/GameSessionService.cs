@@ -229,6 +229,7 @@ namespace cyvovel.Services
             Session session = Find(connection, typeId, sequenceId);
             if (session == null || session.HostPid != connection.Pid || Notify == null)
                 return null;
+            bool missed = false;
             foreach (uint target in targets)
             {
                 if (target == connection.Pid) continue;
@@ -246,12 +247,15 @@ namespace cyvovel.Services
                 }
                 if (!Notify(target, payload))
                 {
+                    // The others are still invited; the call fails once they all were.
                     Log.Warning($"{connection}: invitation target PID {target} is not connected");
-                    return null;
+                    lock (_lock) _invites[target].Remove(sequenceId);
+                    missed = true;
+                    continue;
                 }
                 Log.Info($"{connection}: SendInvitation session {sequenceId} -> PID {target}");
             }
-            return Rmc.Success(Protocol, request.CallId, request.Method, new byte[0]);
+            return missed ? null : Rmc.Success(Protocol, request.CallId, request.Method, new byte[0]);
         }
 
         // Looks a session up. A session whose host left and that nobody took
