@@ -421,7 +421,7 @@ namespace cyvovel.Services
 							Field owner = Find(row, "client_id") ?? Find(row, "pid");
 							if (owner == null || owner.Number != connection.Pid)
 								continue;
-							rows.Add(row);
+							rows.Add(new List<Field>(row));
 						}
 					if (rows.Count > 0 || table == ProfileTable)
 						result.Add(new KeyValuePair<uint, List<List<Field>>>(table, rows));
@@ -534,9 +534,9 @@ namespace cyvovel.Services
 
 		private static List<Field> Project(List<Field> row, List<string> columns)
 		{
-			// No columns requested: the whole row
+			// No columns requested: the whole row, copied as the answer is written outside the lock
 			if (columns.Count == 0)
-				return row;
+				return new List<Field>(row);
 
 			return row.FindAll(field => columns.Contains(field.Name));
 		}
