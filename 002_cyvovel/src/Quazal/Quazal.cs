@@ -186,8 +186,9 @@ namespace cyvovel.Quazal
             BinaryReader reader = new BinaryReader(new MemoryStream(data, 4, data.Length - 4));
             RmcRequest request = new RmcRequest();
             // The low 7 bits hold the protocol. 0x7f is an escape meaning the real id follows as a
-            // 16-bit value.
+            // 16-bit value, which leaves a call at least 15 bytes.
             int protocol = reader.ReadByte() & 0x7f;
+            if (protocol == 0x7f && data.Length < 15) return null;
             if (protocol == 0x7f) protocol = reader.ReadUInt16();
             request.Protocol = protocol;
             // The top bit of the first protocol byte is set on calls and clear on replies. It is

@@ -928,9 +928,10 @@ namespace cyvovel.Services
 					_tables[table] = rows = new List<List<Field>>();
 				var saved = Copy(rows);
 
-				bool changed = false;
+				bool tableChanged = false;
 				foreach (string rowKey in rowKeys)
 				{
+					bool changed = false;
 					List<Field> row = FindRow(table, rows, stats.PlayerId, rowKey);
 					if (row == null)
 					{
@@ -970,9 +971,10 @@ namespace cyvovel.Services
 
 					if (changed)
 						Put(row, Field.Int(Timestamp, now));
+					tableChanged |= changed;
 				}
 
-				if (changed)
+				if (tableChanged)
 				{
 					if (!Save(table, rows))
 					{

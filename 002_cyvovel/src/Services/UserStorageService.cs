@@ -452,8 +452,8 @@ namespace cyvovel.Services
         {
             Content content = Find(connection, reader, "DeleteContent");
             // Only the owner may delete; anyone else gets the error reply, like an unknown
-            // content.
-            if (content == null || content.Owner != connection.Pid) return null;
+            // content, and so does a request with trailing bytes, before anything is deleted.
+            if (content == null || content.Owner != connection.Pid || reader.Remaining != 0) return null;
 
             lock (_lock)
             {

@@ -90,7 +90,7 @@ namespace cyvovel.Sync
             try
             {
                 if (path == "/bgfc3/register" && method == "POST")
-                    return Register(body, peer);
+                    lock (_lock) return Register(body, peer);
 
                 string[] parts = path.Split('/');
                 uint pid;
