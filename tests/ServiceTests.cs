@@ -103,8 +103,8 @@ namespace Tests
                 }
                 // A player who is not connected fails the call, but the others are still invited.
                 Assert.Equal(Rmc.CoreNotImplemented, host.CallRaw(GameSessionService.Protocol, 12, new QuazalWriter().U32(7).U32(session).U32(2).U32(99).U32(guest.Pid).String("join me").ToArray()).ResponseError);
-                var skipped = new QuazalReader(guest.Notification());
-                Assert.Equal(new[] { host.Pid, 7005u, 0u, session }, new[] { skipped.U32(), skipped.U32(), skipped.U32(), skipped.U32() });
+                var reached = new QuazalReader(guest.Notification());
+                Assert.Equal(new[] { host.Pid, 7005u, 0u, session }, new[] { reached.U32(), reached.U32(), reached.U32(), reached.U32() });
             }
         }
 
