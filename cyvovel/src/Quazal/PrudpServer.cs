@@ -545,13 +545,13 @@ namespace cyvovel.Quazal
             if (response == null)
             {
                 Log.Warning($"{_name}: {connection}: {Rmc.ProtocolName(request.Protocol)}.{Rmc.MethodName(request.Protocol, request.Method)} not implemented; answered Core::NotImplemented");
-                response = Rmc.Error(request.Protocol, request.CallId, 0x80010002);
+                response = Rmc.Error(request.Protocol, request.CallId, Rmc.CoreNotImplemented);
             }
 
             if (response.Length > MaxMessage)
             {
                 Log.Warning($"{_name}: {connection}: {Rmc.ProtocolName(request.Protocol)}.{Rmc.MethodName(request.Protocol, request.Method)} answer of {response.Length} bytes is larger than one message can be ({MaxMessage}); answered Core::Exception");
-                response = Rmc.Error(request.Protocol, request.CallId, 0x80010005);
+                response = Rmc.Error(request.Protocol, request.CallId, Rmc.CoreException);
             }
 
             SendMessage(connection, response);

@@ -386,7 +386,7 @@ namespace cyvovel.Services
                     session.HostPid != connection.Pid))
                 {
                     Log.Warning($"{connection}: MigrateSession {typeId}/{sessionId} refused");
-                    return Rmc.Error(Protocol, request.CallId, 0x8001000A);
+                    return Rmc.Error(Protocol, request.CallId, Rmc.CoreInvalidArgument);
                 }
                 session.HostPid = connection.Pid;
                 session.HostLeftAt = null;

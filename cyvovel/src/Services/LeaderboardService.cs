@@ -46,7 +46,7 @@ namespace cyvovel.Services {
         return Rmc.Success(Protocol, request.CallId, request.Method, response.ToArray());
       } catch (Exception exception) when (exception is EndOfStreamException || exception is InvalidDataException || exception is OverflowException || exception is ArgumentException) {
         Log.Warning(connection + ": performance history rejected: " + exception.Message);
-        return Rmc.Error(Protocol, request.CallId, 0x8001000A);
+        return Rmc.Error(Protocol, request.CallId, Rmc.CoreInvalidArgument);
       }
     }
 

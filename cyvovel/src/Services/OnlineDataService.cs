@@ -250,7 +250,7 @@ namespace cyvovel.Services
 			int position = 0;
 			uint table = ReadU32(parameters, ref position);
 			if (table == 1)
-				throw new RejectedException(2147549194, "playlist catalog is read-only");
+				throw new RejectedException(Rmc.CoreInvalidArgument, "playlist catalog is read-only");
 			List<List<Field>> rows = ReadRows(parameters, ref position);
 			string returnColumn = ReadString(parameters, ref position);
 			ReadU32(parameters, ref position); // doReturn
@@ -333,7 +333,7 @@ namespace cyvovel.Services
 					_nextId = nextIdSnapshot;
 					foreach (uint pid in syncedPids)
 						_players.Remove(pid);
-					throw new RejectedException(2147549189,
+					throw new RejectedException(Rmc.CoreException,
 						"table " + table + " not written; store undone");
 				}
 				SaveSync(syncedPids);
@@ -373,7 +373,7 @@ namespace cyvovel.Services
 			int position = 0;
 			uint table = ReadU32(parameters, ref position);
 			if (table == 1)
-				throw new RejectedException(2147549194, "playlist catalog is read-only");
+				throw new RejectedException(Rmc.CoreInvalidArgument, "playlist catalog is read-only");
 			List<Field> conditions = ReadFields(parameters, ref position);
 			CheckConditions(table, conditions);
 
@@ -388,7 +388,7 @@ namespace cyvovel.Services
 					if (removed > 0 && !Save(table, rows))
 					{
 						_tables[table] = snapshot;
-						throw new RejectedException(2147549189,
+						throw new RejectedException(Rmc.CoreException,
 							"table " + table + " not written; purge undone");
 					}
 				}
@@ -491,7 +491,7 @@ namespace cyvovel.Services
 		{
 			foreach (Field condition in conditions)
 				if (!Field.IsSupported(condition))
-					throw new RejectedException(2147549194, "table " + table + ": condition on " +
+					throw new RejectedException(Rmc.CoreInvalidArgument, "table " + table + ": condition on " +
 						condition.Name + " with operator " + condition.Operator + " and type " +
 						condition.Type + " not supported");
 		}
@@ -1086,7 +1086,7 @@ namespace cyvovel.Services
 		/// </summary>
 		private static Field MakeField(string name, byte type, byte key, string value)
 		{
-			var writer = new QuazalWriter().String(name).U8(type).U8(key).U8(1).U8(1).U8(0);
+			var writer = new QuazalWriter().String(name).U8(type).U8(key).U8(OperatorEqual).U8(1).U8(ActionSet);
 			if (type == TypeInt32)
 				writer.U32(uint.Parse(value, CultureInfo.InvariantCulture)).U64(0).U32(0).U16(0).U16(0);
 			else if (type == TypeInt64)
@@ -1168,7 +1168,7 @@ namespace cyvovel.Services
 			public static Field Int(string name, uint value)
 			{
 				var writer = new QuazalWriter();
-				writer.String(name).U8(1).U8(0).U8(1/*OP_FIELD_EQUAL_TO*/).U8(1).U8(0);
+				writer.String(name).U8(TypeInt32).U8(0).U8(OperatorEqual).U8(1).U8(ActionSet);
 				writer.U32(value).U32(0).U32(0).U32(0).U16(0).U16(0);
 				int position = 0;
 				return Parse(writer.ToArray(), ref position);
@@ -1177,7 +1177,7 @@ namespace cyvovel.Services
 			public static Field String(string name, string value)
 			{
 				var writer = new QuazalWriter();
-				writer.String(name).U8(4).U8(0).U8(1).U8(1).U8(0);
+				writer.String(name).U8(TypeText).U8(0).U8(OperatorEqual).U8(1).U8(ActionSet);
 				writer.U32(0).U64(0).U32(0).String(value).U16(0);
 				int position = 0;
 				return Parse(writer.ToArray(), ref position);
@@ -1228,15 +1228,15 @@ namespace cyvovel.Services
 					// IN takes a list of 4-byte numbers
 					case OperatorIn: return condition.Type == TypeList;
 
-					case 1/*OP_FIELD_EQUAL_TO*/:
-					case 2/*OP_FIELD_NOT_EQUAL_TO*/:
+					case OperatorEqual:
+					case OperatorNotEqual:
 						return condition.IsNumber || condition.Type == TypeText ||
 							condition.Type == TypeBinary || condition.Type == TypeList;
 
-					case 3/*OP_FIELD_GREATER_THAN*/:
-					case 4/*OP_FIELD_GREATER_OR_EQUAL_TO*/:
-					case 5/*OP_FIELD_LESS_THAN*/:
-					case 6/*OP_FIELD_LESS_OR_EQUAL_TO*/:
+					case OperatorGreater:
+					case OperatorGreaterOrEqual:
+					case OperatorLess:
+					case OperatorLessOrEqual:
 						return condition.IsNumber;
 				}
 				return false;
@@ -1259,17 +1259,17 @@ namespace cyvovel.Services
 								return true;
 						return false;
 					}
-					case 1/*OP_FIELD_EQUAL_TO*/:
+					case OperatorEqual:
 						return SameValue(condition);
-					case 2/*OP_FIELD_NOT_EQUAL_TO*/:
+					case OperatorNotEqual:
 						return !SameValue(condition);
-					case 3/*OP_FIELD_GREATER_THAN*/:
+					case OperatorGreater:
 						return IsNumber && Number > condition.Number;
-					case 4/*OP_FIELD_GREATER_OR_EQUAL_TO*/:
+					case OperatorGreaterOrEqual:
 						return IsNumber && Number >= condition.Number;
-					case 5/*OP_FIELD_LESS_THAN*/:
+					case OperatorLess:
 						return IsNumber && Number < condition.Number;
-					case 6/*OP_FIELD_LESS_OR_EQUAL_TO*/:
+					case OperatorLessOrEqual:
 						return IsNumber && Number <= condition.Number;
 				}
 

@@ -11,7 +11,7 @@ namespace cyvovel.Services
             byte[] result;
             if (request.Protocol == 51 && (request.Method == 1 || request.Method == 2))
                 result = new QuazalWriter().U32(0).ToArray(); // result list with 0 entries
-            else if (request.Protocol == 109 && request.Method >= 1 && request.Method <= 10)
+            else if (request.Protocol == LeaderboardService.Protocol && request.Method >= 1 && request.Method <= 10)
                 result = new QuazalWriter().U32(0).ToArray();
             else if (request.Protocol == 45 && request.Method == 1)
                 result = new QuazalWriter().U32(0).String("").String("").String("").String("").String("")

@@ -46,7 +46,7 @@ namespace cyvovel.Services
         {
             bool isNew; Account account = _accounts.Get(name, out isNew);
             if (isNew) Log.Info(connection + ": login as new \"" + name + "\": account PID " + account.Pid
-                + " with password \"UbiDummyPwd\"");
+                + " with password \"" + Accounts.DefaultPassword + "\"");
             byte[] sessionKey = NewSessionKey();
             byte[] ticket = TicketResponse(account, sessionKey);
             Log.Info(connection + ": login \"" + name + "\" as PID " + account.Pid + "; secure connection "

@@ -105,7 +105,7 @@ namespace cyvovel.Services
                 // error code.
                 return result != null
                     ? Rmc.Success(Protocol, request.CallId, request.Method, result)
-                    : Rmc.Error(Protocol, request.CallId, 0x8001000A);
+                    : Rmc.Error(Protocol, request.CallId, Rmc.CoreInvalidArgument);
             }
             catch (Exception e) when (e is EndOfStreamException || e is InvalidDataException)
             {
@@ -119,7 +119,7 @@ namespace cyvovel.Services
                 Log.Warning(connection + ": user storage method " + request.Method + ": not written: " + e.Message);
                 // A failed disk write gets its own error code, so the client does not treat the
                 // content as saved.
-                return Rmc.Error(Protocol, request.CallId, 0x80010005);
+                return Rmc.Error(Protocol, request.CallId, Rmc.CoreException);
             }
         }
 
