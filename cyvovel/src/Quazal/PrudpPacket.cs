@@ -50,7 +50,7 @@ namespace cyvovel.Quazal {
                 packet.FragmentId = r.ReadByte();
 
             // the payload is everything up to the checksum
-            int payloadEnd = data.Length - (int)format.ChecksumSize;
+            int payloadEnd = data.Length - format.ChecksumSize;
             int payloadLength = payloadEnd - (int)r.BaseStream.Position;
             // with HasSize the payload is preceded by its size, which must match
             if ((packet.Flags & PrudpFlags.HasSize) != 0) {
@@ -67,7 +67,7 @@ namespace cyvovel.Quazal {
                 throw new InvalidDataException("packet too short (" + data.Length + " bytes)");
             packet.Payload = r.ReadBytes(payloadLength);
             packet.Checksum = format.ChecksumSize == 1
-                ? (uint)r.ReadByte() : r.ReadUInt32();
+                ? r.ReadByte() : r.ReadUInt32();
             return packet;
         }
 

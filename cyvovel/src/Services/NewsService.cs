@@ -125,8 +125,8 @@ namespace cyvovel.Services
 
         public static ulong DateTimeValue(DateTime time)
         {
-            return (uint)time.Second | (ulong)(uint)time.Minute << 6 | (ulong)(uint)time.Hour << 12 |
-                (ulong)(uint)time.Day << 17 | (ulong)(uint)time.Month << 22 | (ulong)(uint)time.Year << 26;
+            return (uint)time.Second | (ulong)time.Minute << 6 | (ulong)time.Hour << 12 |
+                (ulong)time.Day << 17 | (ulong)time.Month << 22 | (ulong)time.Year << 26;
         }
     }
 }
