@@ -177,14 +177,14 @@ namespace evraDex.Core
                 {
                     var localHash = Value(local, slot);
                     var ubisoftHash = Value(ubisoft, slot);
-                    var base0 = Value(baseline, slot);
+                    var baselineHash = Value(baseline, slot);
                     SaveSyncAction action;
                     // Also true when both files are absent. Such a slot then drops out of the next
                     // state.
                     if (localHash == ubisoftHash) action = SaveSyncAction.None;
-                    else if (base0 != null && (localHash == null || ubisoftHash == null)) action = SaveSyncAction.Conflict;
-                    else if (localHash == base0) action = SaveSyncAction.Import;
-                    else if (ubisoftHash == base0) action = offline ? SaveSyncAction.Deferred : SaveSyncAction.Export;
+                    else if (baselineHash != null && (localHash == null || ubisoftHash == null)) action = SaveSyncAction.Conflict;
+                    else if (localHash == baselineHash) action = SaveSyncAction.Import;
+                    else if (ubisoftHash == baselineHash) action = offline ? SaveSyncAction.Deferred : SaveSyncAction.Export;
                     else action = SaveSyncAction.Conflict;
                     plan.Slots.Add(new SaveSyncSlot { Slot = slot, Action = action, LocalHash = localHash, UbisoftHash = ubisoftHash, LocalModified = Modified(LocalDirectory, slot, localHash), UbisoftModified = Modified(UbisoftDirectory, slot, ubisoftHash) });
                 }
