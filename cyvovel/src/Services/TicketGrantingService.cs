@@ -38,7 +38,7 @@ namespace cyvovel.Services
                 case 5: // username of a PID
                 { var account = _accounts.Get(reader.U32());
                   return Rmc.Success(Protocol, request.CallId, request.Method,
-                        new QuazalWriter().String((account != null ? account.Name : null) ?? "").ToArray()); }
+                        new QuazalWriter().String(account?.Name ?? "").ToArray()); }
                 default: return null;
             }
         }
